@@ -53,11 +53,12 @@ namespace CAT_Router
         static int fromCat;
         static int catdelay;
 
-        static bool trxactive;
-        static bool cat1active;
-        static bool cat2active;
-        static bool cat3active;
-        static bool cat4active;
+        static volatile bool trxactive;
+        static volatile bool cat1active;
+        static volatile bool cat2active;
+        static volatile bool cat3active;
+        static volatile bool cat4active;
+        static object turnLock = new object();
 
         static bool trxevent;
         static bool cat1event;
@@ -252,6 +253,11 @@ namespace CAT_Router
                     }
                 }
             }
+            catch (Exception ex)
+            {
+                // Without the file the window opens with empty settings.
+                MessageBox.Show(@"Error ..\..\Daten\XMLcom.xml :: " + ex.Message, "Error!");
+            }
             finally
             {
                 // XmlTextReader schliessen
@@ -337,6 +343,8 @@ namespace CAT_Router
             {
                 com_err = true;
                 MessageBox.Show("Error 0 bytes reading from serial port TRX :: " + ex.Message, "Error!");
+                trxevent = false;
+                return;
             }
 
             // The buffer is sized from BytesToRead at this moment. Bytes that arrive after this
@@ -351,6 +359,8 @@ namespace CAT_Router
             {
                 com_err = true;
                 MessageBox.Show("Error reading from serial port TRX :: " + ex.Message, "Error!");
+                trxevent = false;
+                return;
             }
             if (monitor)
             {
@@ -483,17 +493,19 @@ namespace CAT_Router
 
             cat1event = true;
 
-            // Only one port may hold the turn at a time. The random 2–19 ms sleep spreads out the
-            // retries so that two waiting CAT handlers are less likely to wake up at the same
-            // moment.
-            while (trxactive | cat1active | cat2active | cat3active | cat4active)
+            // Only one port may hold the turn at a time. The check and the claim are made under
+            // turnLock, so two ports cannot take the turn together; the others wait for the lock.
+            lock (turnLock)
             {
-                Thread.Sleep(zufall1.Next(2, 20));
-            }
+                while (trxactive | cat1active | cat2active | cat3active | cat4active)
+                {
+                    Thread.Sleep(zufall1.Next(2, 20));
+                }
 
-            // The turn is claimed before the delay. It stays claimed until the TRX handler
-            // forwards the reply and clears it.
-            cat1active = true;
+                // The turn is claimed before the delay. It stays claimed until the TRX handler
+                // forwards the reply and clears it, or until this handler has nothing to send.
+                cat1active = true;
+            }
             // The delay lets the whole command from the control program arrive before it is read.
             Thread.Sleep(catdelay);
 
@@ -501,6 +513,7 @@ namespace CAT_Router
 
             if (!serial1.IsOpen)
             {
+                cat1active = false;
                 cat1event = false;
                 return;
             }
@@ -518,9 +531,10 @@ namespace CAT_Router
                 return;
             }
 
-            // The turn stays claimed here. It is released only by the TRX handler or by Stop.
+            // Nothing to send to the radio, so the turn is released again.
             if (sp.BytesToRead == 0)
             {
+                cat1active = false;
                 cat1event = false;
                 return;
             }
@@ -534,6 +548,7 @@ namespace CAT_Router
             {
                 com_err = true;
                 MessageBox.Show("Error reading from serial port CAT1 :: " + ex.Message, "Error!");
+                cat1active = false;
                 cat1event = false;
                 return;
             }
@@ -570,12 +585,18 @@ namespace CAT_Router
                 }
                 catch (Exception ex)
                 {
-                    // A failed write closes the TRX port. Later commands are then read but not
-                    // forwarded until Start is pressed again.
+                    // A failed write closes the TRX port and releases the turn. Later commands are
+                    // then read but not forwarded until Start is pressed again.
                     serialtrx.Close();
+                    trxactive = false;
+                    cat1active = false;
                     com_err = true;
                     MessageBox.Show("Error writing to serial port TRX :: " + ex.Message, "Error!");
                 }
+            }
+            else
+            {
+                cat1active = false;
             }
             cat1event = false;
         }
@@ -590,16 +611,20 @@ namespace CAT_Router
 
             cat2event = true;
 
-            while (trxactive | cat1active | cat2active | cat3active | cat4active)
+            lock (turnLock)
             {
-                Thread.Sleep(zufall2.Next(2, 20));
+                while (trxactive | cat1active | cat2active | cat3active | cat4active)
+                {
+                    Thread.Sleep(zufall2.Next(2, 20));
+                }
+                cat2active = true;
             }
-            cat2active = true;
             Thread.Sleep(catdelay);
             new Thread(new ThreadStart(Led2On)).Start();
 
             if (!serial2.IsOpen)
             {
+                cat2active = false;
                 cat2event = false;
                 return;
             }
@@ -617,6 +642,7 @@ namespace CAT_Router
 
             if (sp.BytesToRead == 0)
             {
+                cat2active = false;
                 cat2event = false;
                 return;
             }
@@ -630,6 +656,7 @@ namespace CAT_Router
             {
                 com_err = true;
                 MessageBox.Show("Error reading from serial port CAT2 :: " + ex.Message, "Error!");
+                cat2active = false;
                 cat2event = false;
                 return;
             }
@@ -663,9 +690,15 @@ namespace CAT_Router
                 catch (Exception ex)
                 {
                     serialtrx.Close();
+                    trxactive = false;
+                    cat2active = false;
                     com_err = true;
                     MessageBox.Show("Error writing to serial port TRX :: " + ex.Message, "Error!");
                 }
+            }
+            else
+            {
+                cat2active = false;
             }
             cat2event = false;
         }
@@ -679,17 +712,21 @@ namespace CAT_Router
             }
 
             cat3event = true;
-            while (trxactive | cat1active | cat2active | cat3active | cat4active)
+            lock (turnLock)
             {
-                Thread.Sleep(zufall3.Next(2, 20));
-            }
+                while (trxactive | cat1active | cat2active | cat3active | cat4active)
+                {
+                    Thread.Sleep(zufall3.Next(2, 20));
+                }
 
-            cat3active = true;
+                cat3active = true;
+            }
             Thread.Sleep(catdelay);
             new Thread(new ThreadStart(Led3On)).Start();
 
             if (!serial3.IsOpen)
             {
+                cat3active = false;
                 cat3event = false;
                 return;
             }
@@ -706,6 +743,7 @@ namespace CAT_Router
 
             if (sp.BytesToRead == 0)
             {
+                cat3active = false;
                 cat3event = false;
                 return;
             }
@@ -719,6 +757,7 @@ namespace CAT_Router
             {
                 com_err = true;
                 MessageBox.Show("Error reading from serial port CAT3 :: " + ex.Message, "Error!");
+                cat3active = false;
                 cat3event = false;
                 return;
             }
@@ -752,9 +791,15 @@ namespace CAT_Router
                 catch (Exception ex)
                 {
                     serialtrx.Close();
+                    trxactive = false;
+                    cat3active = false;
                     com_err = true;
                     MessageBox.Show("Error writing to serial port TRX :: " + ex.Message, "Error!");
                 }
+            }
+            else
+            {
+                cat3active = false;
             }
             cat3event = false;
         }
@@ -769,18 +814,22 @@ namespace CAT_Router
 
             cat4event = true;
 
-            while (trxactive | cat1active | cat2active | cat3active | cat4active)
+            lock (turnLock)
             {
-                Thread.Sleep(zufall4.Next(2, 20));
-            }
+                while (trxactive | cat1active | cat2active | cat3active | cat4active)
+                {
+                    Thread.Sleep(zufall4.Next(2, 20));
+                }
 
-            cat4active = true;
+                cat4active = true;
+            }
             Thread.Sleep(catdelay);
             new Thread(new ThreadStart(Led4On)).Start();
 
 
             if (!serial4.IsOpen)
             {
+                cat4active = false;
                 cat4event = false;
                 return;
             }
@@ -797,6 +846,7 @@ namespace CAT_Router
 
             if (sp.BytesToRead == 0)
             {
+                cat4active = false;
                 cat4event = false;
                 return;
             }
@@ -810,6 +860,7 @@ namespace CAT_Router
             {
                 com_err = true;
                 MessageBox.Show("Error reading from serial port CAT4 :: " + ex.Message, "Error!");
+                cat4active = false;
                 cat4event = false;
                 return;
             }
@@ -843,9 +894,15 @@ namespace CAT_Router
                 catch (Exception ex)
                 {
                     serialtrx.Close();
+                    trxactive = false;
+                    cat4active = false;
                     com_err = true;
                     MessageBox.Show("Error writing to serial port TRX :: " + ex.Message, "Error!");
                 }
+            }
+            else
+            {
+                cat4active = false;
             }
             cat4event = false;
         }
@@ -870,7 +927,7 @@ namespace CAT_Router
                 trxactive = false;
                 serialtrx.PortName = cbox_Trxport.Text;
                 // Convert.ToInt32 throws if the baud box is empty or not a number. This call is
-                // not inside the try block.
+                // not inside the try block; btn_Start_click catches it as a COM error.
                 serialtrx.BaudRate = Convert.ToInt32(cbox_Baudrate.Text);
                 serialtrx.Handshake = Handshake.None;
                 serialtrx.Parity = Parity.None;
@@ -1075,7 +1132,15 @@ namespace CAT_Router
                 string comFileName = @"..\..\Daten\XMLcom.xml";
                 XmlDocument comDat = new XmlDocument();
                 comDat.XmlResolver = null;
-                comDat.Load(comFileName);
+                try
+                {
+                    comDat.Load(comFileName);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(@"Error ..\..\Daten\XMLcom.xml :: " + ex.Message, "Error!");
+                    return;
+                }
 
                 XmlElement r = comDat.DocumentElement;
                 foreach (XmlNode node in r.SelectNodes("PortName"))
@@ -1222,15 +1287,26 @@ namespace CAT_Router
         }
         /// <summary>
         /// Start is accepted only if every enabled port opened. On a failure the error is shown,
-        /// com_err is reset for the next try, and the router stays stopped.
+        /// the ports that did open are closed again, com_err is reset for the next try, and the
+        /// router stays stopped.
         /// </summary>
         private void btn_Start_click(object sender, RoutedEventArgs e)
         {
             if (!routerActive)
             {
-                Connect_Comms();
+                com_err = false;
+                try
+                {
+                    Connect_Comms();
+                }
+                catch (Exception ex)
+                {
+                    com_err = true;
+                    MessageBox.Show("Error opening serial ports :: " + ex.Message, "Error!");
+                }
                 if (com_err)
                 {
+                    Close_Comms();
                     tbl_info.Text = "COM-Error !!!";
                     tbl_info.Foreground = Brushes.OrangeRed;
                     com_err = false;
