@@ -1138,7 +1138,7 @@ namespace CAT_Router
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(@"Error ..\..\Daten\XMLcom.xml :: " + ex.Message, "Error!");
+                    MessageBox.Show("Error " + comFileName + " :: " + ex.Message, "Error!");
                     return;
                 }
 
