@@ -123,7 +123,7 @@ namespace CAT_Router
                         }
                         else
                         {
-                            switch (reader.Name.ToString())
+                            switch (reader.Name)
                             {
                                 case "PortName":
                                     {
