@@ -366,10 +366,9 @@ namespace CAT_Router
             {
                 if (hexvalue)
                 {
-                    String hexst = BitConverter.ToString(data);
                     // fromCat tags the monitor line with the number of the CAT port that sent the
                     // last command to the radio; 0 means none.
-                    Cat_Trx(hexst, fromCat);
+                    Cat_Trx(BitConverter.ToString(data), fromCat);
                 }
                 else
                 {
@@ -556,8 +555,7 @@ namespace CAT_Router
             {
                 if (hexvalue)
                 {
-                    String hexst = BitConverter.ToString(data);
-                    Cat_Cat(hexst, 1);
+                    Cat_Cat(BitConverter.ToString(data), 1);
                 }
                 else
                 {
@@ -664,8 +662,7 @@ namespace CAT_Router
             {
                 if (hexvalue)
                 {
-                    String hexst = BitConverter.ToString(data);
-                    Cat_Cat(hexst, 2);
+                    Cat_Cat(BitConverter.ToString(data), 2);
                 }
                 else
                 {
@@ -765,8 +762,7 @@ namespace CAT_Router
             {
                 if (hexvalue)
                 {
-                    String hexst = BitConverter.ToString(data);
-                    Cat_Cat(hexst, 3);
+                    Cat_Cat(BitConverter.ToString(data), 3);
                 }
                 else
                 {
@@ -868,8 +864,7 @@ namespace CAT_Router
             {
                 if (hexvalue)
                 {
-                    String hexst = BitConverter.ToString(data);
-                    Cat_Cat(hexst, 4);
+                    Cat_Cat(BitConverter.ToString(data), 4);
                 }
                 else
                 {
